@@ -1,0 +1,8 @@
+namespace TcpIpManager.CreditCardProcessors
+{
+    public interface IProcessor
+    {
+        string GetResponse();
+        void ProcessTransaction(string data);
+    }
+}
