@@ -51,7 +51,7 @@ namespace TcpIpManager
                         }
                         response.AppendFormat("{0}={1}&", nvp[0], value);
                     }
-                    else if (nvp.Count() > 0)
+                    else if (nvp.Count() > 2)
                     {
                         var sb = new StringBuilder();
                         for (int i = 1; i < nvp.Length; i++)
