@@ -67,6 +67,11 @@ namespace TcpIpManager
                         break;
                     }
                 }
+                var listenAddress = ConfigurationManager.AppSettings["ListenAddress"];
+                if (!string.IsNullOrEmpty(listenAddress))
+                {
+                    ipAddress = IPAddress.Parse(listenAddress);
+                }
 
                 var localEndPoint = new IPEndPoint(ipAddress, _port);
                 logger.DebugFormat("Local address and port: {0}", localEndPoint.ToString());
