@@ -56,7 +56,10 @@ namespace TcpIpManager
                         var sb = new StringBuilder();
                         for (int i = 1; i < nvp.Length; i++)
                         {
-                            if (nvp[0].StartsWith("SWIPE"))
+                            if (nvp[0].StartsWith("SWIPE") || nvp[0].StartsWith("ACCT") ||
+                                nvp[0].StartsWith("EXPDATE") || nvp[0].StartsWith("CVV2") ||
+                                nvp[0].StartsWith("PWD") || nvp[0].StartsWith("STREET") ||
+                                nvp[0].StartsWith("ZIP"))
                             {
                                 value = new string('*', nvp[i].Length);
                             }

@@ -9,6 +9,8 @@ namespace TcpIpManager.Tests
         {
             Assert.Equal("hello&ACCT=************1111&EXPDATE=****&CVV2=***&PWD=**&STREET=***&ZIP=*****&SWIPE=****=****&AMT=1.00",
                 new DataEncryptor().Encrypt("hello&ACCT=4111111111111111&EXPDATE=1230&CVV2=123&PWD=pw&STREET=1 A&ZIP=12345&SWIPE=;411=1230&AMT=1.00"));
+            Assert.Equal("ACCT=****=****&PWD=**=*&COMMENT1=a=b",
+                new DataEncryptor().Encrypt("ACCT=4111=1111&PWD=pw=1&COMMENT1=a=b"));
         }
 
         [Fact]
