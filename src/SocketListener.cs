@@ -74,8 +74,14 @@ namespace TcpIpManager
                     else
                     {
                         logger.DebugFormat("All data received for SocketId {0}. Total data length: {1}. Processing message.", state.SocketId, state.sb.Length);
-                        if (!ProcessData(state, handler) && state.ExpectedDataLength == 0)
+                        if (!ProcessData(state, handler))
                         {
+                            if (state.ExpectedDataLength > 0)
+                            {
+                                // the whole framed message is not valid: drop it and read the next one
+                                state.sb.Clear();
+                                state.ExpectedDataLength = 0;
+                            }
                             handler.BeginReceive(state.buffer, 0, state.BufferSize, 0, ReadCallback, state);
                         }
                         else

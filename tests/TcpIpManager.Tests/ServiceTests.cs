@@ -94,6 +94,13 @@ namespace TcpIpManager.Tests
                 AssertNoReply(client, "hello");
                 Assert.Matches(Approved, Exchange(client, Request));
             }
+            string message = string.Format("<SOCKLEN>{0}<{1}", Request.Length + "<SOCKLEN>000<".Length, Request);
+            using (var client = Connect())
+            {
+                AssertNoReply(client, "<SOCKLEN>17<hello");
+                AssertNoReply(client, message.Substring(0, 60));
+                Assert.Matches(Approved, Exchange(client, message.Substring(60)));
+            }
         }
 
         [Fact]
