@@ -100,6 +100,11 @@ namespace TcpIpManager
             catch (Exception ex)
             {
                 logger.Error(ex.ToString());
+                if (ex is System.Net.Sockets.SocketException)
+                {
+                    // try again a second later: the port may be free or the host name found by then
+                    _socketListenerTimer.Start();
+                }
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Resources;
@@ -11,13 +12,20 @@ using Xunit;
 namespace TcpIpManager.Tests
 {
     // The service as its host starts it, on 127.0.0.1:8001 (src/App.config), with the gateway stand-in on 127.0.0.1:8443.
+    // Another socket holds the port when it first tries to listen, and frees it before the next second.
     public class RunningService : EPBService
     {
         public RunningService()
         {
             var gateway = Assembly.Load("PayflowGateway").EntryPoint;
             new Thread(() => gateway.Invoke(null, new object[] {new[] {"8443"}})) {IsBackground = true}.Start();
-            OnStart(new string[0]);
+            using (var busy = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                busy.Bind(new IPEndPoint(IPAddress.Loopback, 8001));
+                busy.Listen(1);
+                OnStart(new string[0]);
+                Thread.Sleep(1500);
+            }
         }
     }
 
