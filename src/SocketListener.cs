@@ -84,10 +84,6 @@ namespace TcpIpManager
                             }
                             handler.BeginReceive(state.buffer, 0, state.BufferSize, 0, ReadCallback, state);
                         }
-                        else
-                        {
-                            state.ExpectedDataLength = 0;
-                        }
                     }
                 }
                 else
@@ -123,6 +119,7 @@ namespace TcpIpManager
                 var de = new DataEncryptor();
                 logger.InfoFormat("Sending response for '{0}', SocketId: {1}", de.Encrypt(state.sb.ToString()), state.SocketId);
                 state.sb.Clear();
+                state.ExpectedDataLength = 0;
                 SendResponse(state, response);
                 handler.BeginReceive(state.buffer, 0, state.BufferSize, 0, ReadCallback, state);
                 return true;
