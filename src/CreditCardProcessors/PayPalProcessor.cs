@@ -61,6 +61,7 @@ namespace TcpIpManager.CreditCardProcessors
             catch (Exception ex)
             {
                 logger.Error(ex.ToString());
+                _response = string.Format("RESULT=&RESPMSG={0}&PNREF=&AUTHCODE=", Strings.EmptyResponse);
             }
         }
 
