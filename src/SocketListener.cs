@@ -96,6 +96,7 @@ namespace TcpIpManager
             catch (Exception ex)
             {
                 logger.Error(ex.ToString());
+                ((StateObject) ar.AsyncState).WorkSocket.Close();
             }
         }
 
