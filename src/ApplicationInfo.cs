@@ -30,7 +30,7 @@ namespace TcpIpManager
                             Marshal.PtrToStructure(pinnedBuffer.AddrOfPinnedObject(), typeof(_IMAGE_FILE_HEADER));
                     buildDateTime =
                         TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1) +
-                                                             new TimeSpan(coffHeader.TimeDateStamp * 10000000L));
+                                                             new TimeSpan(coffHeader.TimeDateStamp * TimeSpan.TicksPerSecond));
                 }
                 finally
                 {
