@@ -61,7 +61,7 @@ namespace TcpIpManager
                 IPAddress ipAddress = ipHostInfo.AddressList[0];
                 foreach (var ip in ipHostInfo.AddressList)
                 {
-                    if (ip.AddressFamily.ToString().Equals("InterNetwork"))
+                    if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                     {
                         ipAddress = ip;
                         break;
