@@ -56,7 +56,7 @@ namespace TcpIpManager
                         state.ExpectedDataLength = CheckForDataLength(state);
                     }
 
-                    double pctComplete = (double) state.sb.Length/(double) state.ExpectedDataLength;
+                    double pctComplete = (double) state.sb.Length/state.ExpectedDataLength;
                     if (state.ExpectedDataLength > 0)
                     {
                         logger.DebugFormat("Received data is {0} bytes. Expecting {1} bytes. {2} complete, SocketId: {3}", bytesRead, state.ExpectedDataLength, pctComplete.ToString("P"), state.SocketId);
