@@ -26,12 +26,12 @@ namespace TcpIpManager.CreditCardProcessors
         {
             try
             {
-                var services = data.Split('|');
+                var parts = data.Split('|');
 
-                var hostAddress = services[0] ?? "";
-                var hostPort = services[1] ?? "0";
-                var timeout = services[2] ?? "130";
-                var payload = services[3] ?? "";
+                var hostAddress = parts[0] ?? "";
+                var hostPort = parts[1] ?? "0";
+                var timeout = parts[2] ?? "130";
+                var payload = parts[3] ?? "";
 
                 // retrieve proxy settings from config file
                 string proxyAddress = ConfigurationManager.AppSettings["ProxyAddress"];
